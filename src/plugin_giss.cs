@@ -199,9 +199,8 @@ namespace plugins
                     Directory.CreateDirectory("lotes");
 
                 // This second key is CpfCnpj + "." + the RPS number without leading zeros, for
-                // example Numero "00042" gives "<cpfcnpj>.42". ConverteConsultarNfseRpsResposta
-                // builds its name from the queried number as given, so it finds this file only
-                // when that number has no leading zeros.
+                // example Numero "00042" gives "<cpfcnpj>.42", the same form
+                // ConverteConsultarNfseRpsResposta rebuilds from the queried number.
                 string razaosocialprestador = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item.ToString() + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
                 file = new StreamWriter(CaminhoLote(razaosocialprestador));
                 file.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -222,6 +221,35 @@ namespace plugins
             int intervalo,
 			ref string resposta)
 		{
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroEnviarLoteRpsSincrono v2 30/09/2019");
+
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
+            XmlDocument respostaEnvio = new XmlDocument();
+            respostaEnvio.LoadXml(resposta);
+            XmlNodeList ListaProtocolo = respostaEnvio.GetElementsByTagName("Protocolo", "*");
+            // Without a Protocolo there is no lot to query, and resposta stays the send's reply.
+            if (ListaProtocolo.Count == 0)
+                return;
+            protocolo = ListaProtocolo[0].InnerText;
+
+            nfsetipos.BeltaroConsultarLoteRpsEnvio consulta = new nfsetipos.BeltaroConsultarLoteRpsEnvio();
+            consulta.ConsultarLoteRpsEnvio = new nfsetipos.ConsultarLoteRpsEnvio();
+            consulta.ConsultarLoteRpsEnvio.Prestador = new nfsetipos.tcIdentificacaoPessoaEmpresa();
+            consulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj;
+            consulta.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
+            consulta.ConsultarLoteRpsEnvio.Protocolo = protocolo;
+            // Situacao 3 (processed with errors) and 4 (processed) are final; any other answer is
+            // queried again, up to tentativas times.
+            for (int i = 0; i < tentativas; i++)
+            {
+                System.Threading.Thread.Sleep(intervalo);
+                BeltaroConsultarLoteRps(consulta, url, certificado, ref resposta);
+                XmlDocument respostaConsulta = new XmlDocument();
+                respostaConsulta.LoadXml(resposta);
+                string situacao = respostaConsulta.GetElementsByTagName("Situacao", "*")[0].InnerText;
+                if (situacao == "3" || situacao == "4")
+                    break;
+            }
 		}
 
 		public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio,
@@ -318,7 +346,7 @@ namespace plugins
                 "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
             XMLEnvio = XMLEnvio.Replace(
                 "<tipos:ConsultarNfseRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">",
-                "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-lote-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+                "<ConsultarNfseRpsEnvio xmlns=\"http://www.giss.com.br/consultar-nfse-rps-envio-v2_04.xsd\" xmlns:tipos=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:dsig=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
             // IdentificacaoRps and Prestador are direct children of the root, and everything under
             // them stays in tipos:.
             XMLEnvio = XMLEnvio.Replace("<tipos:IdentificacaoRps>", "<IdentificacaoRps>");
@@ -931,9 +959,9 @@ namespace plugins
             string dest = "";
             try
             {
-                // This file name is built from the queried RPS number exactly as given, including
-                // any leading zeros.
-                string NomeArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
+                // This file name is built from the queried RPS number without leading zeros, as
+                // the send records it.
+                string NomeArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + Int64.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero);
                 StreamReader arquivoRps = new StreamReader(CaminhoLote(NomeArquivo));
                 string numeroRps = arquivoRps.ReadLine();
                 string serieRps = arquivoRps.ReadLine();
@@ -1333,6 +1361,7 @@ namespace plugins
         private string Transmite(string url, X509Certificate2 certificado, string operacao, string soap)
 		{
 			System.Net.HttpWebRequest h = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+			h.ServerCertificateValidationCallback = ValidaCertificado;
             // The client certificate is attached only for https URLs, and the scheme test ignores
             // case. A plain http URL sends no certificate.
             if (url.ToLower().StartsWith("https"))
