@@ -69,7 +69,7 @@ namespace exemplo
             }
         }
 
-        private static T Le<T>(string arquivo)
+        public static T Le<T>(string arquivo)
         {
             using (StreamReader leitor = new StreamReader(arquivo))
                 return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Xml.Serialization;
 using Xunit;
 
 // The plug-in keeps lotes/, the log and its country table in the working directory, shared by
@@ -23,8 +22,7 @@ namespace testes
 
         public static T Pedido<T>(string arquivo)
         {
-            using (StreamReader leitor = new StreamReader(Path.Combine("pedidos", arquivo)))
-                return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
+            return exemplo.Program.Le<T>(Path.Combine("pedidos", arquivo));
         }
     }
 }
