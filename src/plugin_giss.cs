@@ -522,7 +522,7 @@ namespace plugins
                 valDest.DescontoCondicionadoSpecified = valOrig.DescontoCondicionadoSpecified;
                 serviDest.IssRetido = serviOrig.IssRetido;
                 serviDest.ResponsavelRetencao = serviOrig.ResponsavelRetencao;
-                // The service code must be in the "NN.NN" form, or it silently becomes Item0101.
+                // The service code must be in the "NN.NN" form of the list, or nothing is sent.
                 serviDest.ItemListaServico = RetornItemLista(serviOrig.ItemListaServico);
                 serviDest.CodigoCnaeSpecified = serviOrig.CodigoCnaeSpecified;
                 serviDest.CodigoCnae = serviOrig.CodigoCnae;
@@ -648,13 +648,13 @@ namespace plugins
                     string dtmensagemretorno = "";
                     foreach (XmlNode tdds in origtd)
                     {
-                        // The children are read by position, as code, message, then correction.
-                        // Each MensagemRetorno needs at least three child elements, or the catch
-                        // returns E99. Whitespace-only nodes are not kept by LoadXml by default,
+                        // The children are read by position, as code, message, then the optional
+                        // correction. Each MensagemRetorno needs at least two child elements, or the
+                        // catch returns E99. Whitespace-only nodes are not kept by LoadXml by default,
                         // so an indented reply keeps these positions.
                         dtmensagemretorno = dtmensagemretorno + "<MensagemRetorno><Codigo>" + tdds.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + tdds.ChildNodes.Item(1).InnerText + "</Mensagem>";
 
-                        if (tdds.ChildNodes.Item(2).InnerText != null && tdds.ChildNodes.Item(2).InnerText != "")
+                        if (tdds.ChildNodes.Item(2) != null && tdds.ChildNodes.Item(2).InnerText != "")
                         {
                             dtmensagemretorno = dtmensagemretorno + "<Correcao>" + tdds.ChildNodes.Item(2).InnerText + "</Correcao>";
                         }
@@ -779,18 +779,19 @@ namespace plugins
                 }
                 else
                 {
-                    XmlNodeList tagMensagem = origDoc.GetElementsByTagName("ListaMensagemRetorno", "*");
+                    XmlNodeList tagMensagem = origDoc.GetElementsByTagName("MensagemRetorno", "*");
                     XmlNodeList codigoRetorno = origDoc.GetElementsByTagName("Codigo", "*");
-                    // The first Codigo is used as the code for every message. A reply with no
-                    // Codigo throws here and returns the E99 reply.
+                    // Each message keeps its own Codigo and Mensagem, its first and second
+                    // children. A reply with no Codigo throws here and returns the E99 reply.
                     string codRet = codigoRetorno[0].InnerText;
                     string retMensagem = "";
                     foreach (XmlNode mensagem in tagMensagem)
                     {
+                        codRet = mensagem.ChildNodes.Item(0).InnerText;
                         if (codRet == null || codRet.Equals(""))
                             codRet = "E99";
                         retMensagem = retMensagem + "<MensagemRetorno><Codigo>" + codRet + "</Codigo>" +
-                            "<Mensagem>" + mensagem.ChildNodes.Item(0).InnerText + "</Mensagem></MensagemRetorno>";
+                            "<Mensagem>" + mensagem.ChildNodes.Item(1).InnerText + "</Mensagem></MensagemRetorno>";
                     }
                     dest = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retMensagem + "</ListaMensagemRetorno></CancelarNfseResposta>";
                 }              
@@ -808,19 +809,19 @@ namespace plugins
         {
             string Nfsenum = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string CPFCNPJ = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+            string TipoDocumento = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName.ToString();
             // This is local time with no offset, for example a value of the form
             // yyyy-MM-ddTHH:mm:ss.
             string DataHoraAtual = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
             string DataHora = "";
             string respostaxml;
             // The confirmation is built from the request, not from the service reply. It uses the
-            // original NFS-e number, before the 11-character trimming. The document is always
-            // wrapped in Cnpj, whatever ItemElementName says. CodigoCancelamento is always 2 here,
-            // whatever the request asked for.
+            // original NFS-e number, before the 11-character trimming. The document is wrapped in
+            // Cpf or Cnpj as ItemElementName says, and CodigoCancelamento is the one asked for.
             respostaxml = "<RetCancelamento><NfseCancelamento versao=\"2.01\">" +
-                "<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + Nfsenum + "</Numero><CpfCnpj><Cnpj>" + CPFCNPJ + "</Cnpj></CpfCnpj>" +
+                "<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + Nfsenum + "</Numero><CpfCnpj><" + TipoDocumento + ">" + CPFCNPJ + "</" + TipoDocumento + "></CpfCnpj>" +
                 "<InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString() + "</CodigoMunicipio></IdentificacaoNfse>" +
-                "<CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + DataHoraAtual + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
+                "<CodigoCancelamento>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + DataHoraAtual + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
  
             return respostaxml;
  
@@ -893,10 +894,11 @@ namespace plugins
                 string retMensagem = "";
                 string situacao = "";
 
-                // Any Numero element counts as an issued NFS-e, and only the first one is
-                // reported, with Situacao 4. The RPS Numero and Serie come from the file, Tipo and
-                // Status are fixed at 1, and Competencia reuses DataEmissao.
-                if (numero != null && numero.Count > 0)
+                // A CodigoVerificacao marks an issued NFS-e (a Numero alone may be the RPS of an
+                // error message), and only the first one is reported, with Situacao 4. The RPS
+                // Numero and Serie come from the file, Tipo and Status are fixed at 1, and
+                // Competencia reuses DataEmissao.
+                if (codigoVerificacao != null && codigoVerificacao.Count > 0)
                 {
                     dest = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
                         "<Numero>" + numero[0].InnerText + "</Numero>" +
@@ -1099,7 +1101,7 @@ namespace plugins
 
         /// <summary>
         /// This is an exact, case-sensitive match on "NN.NN". Any other input, including null and
-        /// codes not listed such as "07.14", returns Item0101.
+        /// codes not listed such as "07.14", throws ArgumentException.
         /// </summary>
         public tsItemListaServico RetornItemLista(string itemlista)
         {
@@ -1298,7 +1300,7 @@ namespace plugins
                 case "38.01": return tsItemListaServico.Item3801;
                 case "39.01": return tsItemListaServico.Item3901;
                 case "40.01": return tsItemListaServico.Item4001;
-                default: return tsItemListaServico.Item0101;
+                default: throw new ArgumentException("Item da lista de serviços inválido: " + itemlista);
             }
         }
 
@@ -1362,9 +1364,9 @@ namespace plugins
 		{
 			System.Net.HttpWebRequest h = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 			h.ServerCertificateValidationCallback = ValidaCertificado;
-            // The client certificate is attached only for https URLs, and the scheme test ignores
-            // case. A plain http URL sends no certificate.
-            if (url.ToLower().StartsWith("https"))
+            // The client certificate is attached only for https URLs, and only when one is given;
+            // the scheme test ignores case. A plain http URL sends no certificate.
+            if (url.ToLower().StartsWith("https") && certificado != null)
             {
                 h.ClientCertificates.Add(certificado);
             }

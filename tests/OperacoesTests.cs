@@ -138,7 +138,7 @@ namespace testes
 
             nfse.Numero = "99";
             plugin.BeltaroCancelarNfse(cancelamento, url, null, ref resposta);
-            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E78</Codigo><Mensagem>E78NFS-e 99 não encontrada.", resposta);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E78</Codigo><Mensagem>NFS-e 99 não encontrada.</Mensagem>", resposta);
         }
     }
 }

@@ -187,7 +187,8 @@ namespace giss
             {
                 Nfse nota = new Nfse { Cnpj = lote.Cnpj, NumeroRps = long.Parse(Texto(rps, "Numero")), SerieRps = Texto(rps, "Serie"), TipoRps = Texto(rps, "Tipo") };
                 if (notas.Any(n => n.Cnpj == nota.Cnpj && n.NumeroRps == nota.NumeroRps && n.SerieRps == nota.SerieRps))
-                    lote.Erros.Add(MensagemRetorno("ns2:", "E10", "RPS " + nota.NumeroRps + " série " + nota.SerieRps + " já enviado.", "Envie o RPS com outro número."));
+                    lote.Erros.Add(E("ns2:MensagemRetorno", IdentificacaoRps(nota) + E("ns2:Codigo", "E10") +
+                        E("ns2:Mensagem", "RPS " + nota.NumeroRps + " série " + nota.SerieRps + " já enviado.")));
                 lote.Notas.Add(nota);
             }
             if (lote.Erros.Count == 0)
@@ -209,7 +210,12 @@ namespace giss
         {
             return E("ns2:CompNfse", E("ns2:Nfse", E("ns2:InfNfse", E("ns2:Numero", nota.Numero) +
                 E("ns2:CodigoVerificacao", nota.CodigoVerificacao) + E("ns2:DataEmissao", nota.DataEmissao) +
-                E("ns2:IdentificacaoRps", E("ns2:Numero", nota.NumeroRps) + E("ns2:Serie", nota.SerieRps) + E("ns2:Tipo", nota.TipoRps)))));
+                IdentificacaoRps(nota))));
+        }
+
+        private static string IdentificacaoRps(Nfse nota)
+        {
+            return E("ns2:IdentificacaoRps", E("ns2:Numero", nota.NumeroRps) + E("ns2:Serie", nota.SerieRps) + E("ns2:Tipo", nota.TipoRps));
         }
 
         private string ConsultaLote(XmlElement dados)
@@ -219,7 +225,7 @@ namespace giss
                 return Resposta("ConsultarLoteRpsResposta", E("ns2:ListaMensagemRetorno",
                     MensagemRetorno("ns2:", "E86", "Protocolo não encontrado para este prestador.", "Informe o protocolo recebido no envio do lote.")));
             if (lote.Erros.Count > 0)
-                return Resposta("ConsultarLoteRpsResposta", E("ns3:Situacao", 3) + E("ns2:ListaMensagemRetorno", string.Concat(lote.Erros)));
+                return Resposta("ConsultarLoteRpsResposta", E("ns3:Situacao", 3) + E("ns2:ListaMensagemRetornoLote", string.Concat(lote.Erros)));
             return Resposta("ConsultarLoteRpsResposta", E("ns3:Situacao", 4) + E("ns3:ListaNfse", string.Concat(lote.Notas.Select(CompNfse))));
         }
 
