@@ -70,8 +70,7 @@ namespace plugins
             // ConverteEnviarLoteRpsEnvio looks codes up in it. A missing CodPaisesBacenIBGE.txt in
             // the working directory throws here, before anything is sent.
             plugin_giss.Paises.CarregaPaises();
-            EnviarLoteRpsEnvio envio_giss = new EnviarLoteRpsEnvio();
-            envio_giss = ConverteEnviarLoteRpsEnvio(envio);
+            EnviarLoteRpsEnvio envio_giss = ConverteEnviarLoteRpsEnvio(envio);
             // 512000 is only the initial capacity. MemoryStream grows when the serialized batch is
             // larger.
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
@@ -195,13 +194,10 @@ namespace plugins
                 file.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                 file.Close();
 
-                if (!Directory.Exists("lotes"))
-                    Directory.CreateDirectory("lotes");
-
                 // This second key is CpfCnpj + "." + the RPS number without leading zeros, for
                 // example Numero "00042" gives "<cpfcnpj>.42", the same form
                 // ConverteConsultarNfseRpsResposta rebuilds from the queried number.
-                string razaosocialprestador = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item.ToString() + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
+                string razaosocialprestador = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
                 file = new StreamWriter(CaminhoLote(razaosocialprestador));
                 file.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                 file.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
@@ -262,8 +258,7 @@ namespace plugins
 			
             // Queries are not signed. The certificate is used only for the client side of TLS in
             // Transmite.
-            ConsultarLoteRpsEnvio consultarLote_envio_giss = new ConsultarLoteRpsEnvio();
-            consultarLote_envio_giss = ConverteConsultarLoteRpsEnvio(envio);
+            ConsultarLoteRpsEnvio consultarLote_envio_giss = ConverteConsultarLoteRpsEnvio(envio);
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
 
             XmlSerializer serializerEnvio = new XmlSerializer(typeof(ConsultarLoteRpsEnvio));
@@ -326,8 +321,7 @@ namespace plugins
 		{
 			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarNfseRps v2 30/09/2019");
 			
-            ConsultarNfseRpsEnvio consultarNfseRps_envio_giss = new ConsultarNfseRpsEnvio();
-            consultarNfseRps_envio_giss = ConverteConsultarNfseRpsEnvio(envio);
+            ConsultarNfseRpsEnvio consultarNfseRps_envio_giss = ConverteConsultarNfseRpsEnvio(envio);
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
 
             XmlSerializer serializerEnvio = new XmlSerializer(typeof(ConsultarNfseRpsEnvio));
@@ -399,8 +393,7 @@ namespace plugins
 		{
 			nfsecomum.Log.WriteLine("plugin_giss BeltaroCancelarNfse v2 30/09/2019");
 			
-            CancelarNfseEnvio cancelaNfse_envio_giss = new CancelarNfseEnvio();
-            cancelaNfse_envio_giss = ConverteCancelarNfseEnvio(envio);
+            CancelarNfseEnvio cancelaNfse_envio_giss = ConverteCancelarNfseEnvio(envio);
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
 
             XmlSerializer serializerEnvio = new XmlSerializer(typeof(CancelarNfseEnvio));
@@ -537,7 +530,7 @@ namespace plugins
                 }
                 else
                 {
-                    serviDest.CodigoPais = plugin_giss.Paises.PesquisaPaises(serviOrig.CodigoPais.ToString());
+                    serviDest.CodigoPais = plugin_giss.Paises.PesquisaPaises(serviOrig.CodigoPais);
                 }
                 serviDest.ExigibilidadeISS = serviOrig.ExigibilidadeISS;
                 // Preenche o MunicipioIncidencia
@@ -619,7 +612,7 @@ namespace plugins
             XmlNodeList mensagemerro = null;
             XmlNodeList correcao = null;
 
-			dest = orig.ToString();
+			dest = orig;
 
 			try
 			{
@@ -765,7 +758,7 @@ namespace plugins
                 XmlDocument origDoc = new XmlDocument();
                 XmlNodeList cancelamento = null;
                 origDoc.XmlResolver = null;
-                origDoc.LoadXml(orig.ToString());
+                origDoc.LoadXml(orig);
                 cancelamento = origDoc.GetElementsByTagName("Numero", "*");
 
                 // Any element named Numero anywhere in the reply counts as a successful
@@ -774,7 +767,7 @@ namespace plugins
                 {
                     dest = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                         "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
-                        MontaRetCancelamento(orig.ToString(), envio) +
+                        MontaRetCancelamento(orig, envio) +
                         "</CancelarNfseResposta>";
                 }
                 else
@@ -813,14 +806,13 @@ namespace plugins
             // This is local time with no offset, for example a value of the form
             // yyyy-MM-ddTHH:mm:ss.
             string DataHoraAtual = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-            string DataHora = "";
             string respostaxml;
             // The confirmation is built from the request, not from the service reply. It uses the
             // original NFS-e number, before the 11-character trimming. The document is wrapped in
             // Cpf or Cnpj as ItemElementName says, and CodigoCancelamento is the one asked for.
             respostaxml = "<RetCancelamento><NfseCancelamento versao=\"2.01\">" +
                 "<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + Nfsenum + "</Numero><CpfCnpj><" + TipoDocumento + ">" + CPFCNPJ + "</" + TipoDocumento + "></CpfCnpj>" +
-                "<InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString() + "</CodigoMunicipio></IdentificacaoNfse>" +
+                "<InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse>" +
                 "<CodigoCancelamento>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + DataHoraAtual + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
  
             return respostaxml;
@@ -1373,8 +1365,7 @@ namespace plugins
 
 			h.Method = "POST";
             h.ContentType = "text/xml;charset=UTF-8";
-            string operacao2 = "http://nfse.abrasf.org.br/" + operacao;
-            h.Headers.Add("SOAPAction", operacao2);
+            h.Headers.Add("SOAPAction", "http://nfse.abrasf.org.br/" + operacao);
 											
 			UTF8Encoding utf8Encoding = new UTF8Encoding();
 			
