@@ -172,12 +172,12 @@ namespace plugins
           
             // Elements are matched by local name in any namespace, so prefixes left by the
             // stripping do not matter here.
-            XmlNodeList ListaNFSe = nota.GetElementsByTagName("Protocolo", "*");
+            XmlNodeList ListaProtocolo = nota.GetElementsByTagName("Protocolo", "*");
 
             // The reference files are written only when the reply holds a Protocolo element.
             // Otherwise nothing goes to disk, and the query methods that read these files will
             // later throw inside their try and return their E99 reply.
-            if (ListaNFSe != null && ListaNFSe.Count > 0)
+            if (ListaProtocolo != null && ListaProtocolo.Count > 0)
             {
                 if (!Directory.Exists("lotes"))
                     Directory.CreateDirectory("lotes");  
@@ -185,7 +185,7 @@ namespace plugins
                 // This key is CpfCnpj + "." + protocol, the same form
                 // ConverteConsultarLoteRpsResposta rebuilds from the query. A new StreamWriter
                 // overwrites any file with the same name.
-                string NomeLote = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + ListaNFSe[0].InnerText;
+                string NomeLote = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + ListaProtocolo[0].InnerText;
                 StreamWriter file = new StreamWriter(CaminhoLote(NomeLote));
                 // Only the first RPS of the batch is recorded. Int64.Parse drops leading zeros, so
                 // "00042" is stored as 42. It throws FormatException for a non-digit number, and
@@ -197,8 +197,8 @@ namespace plugins
                 // This second key is CpfCnpj + "." + the RPS number without leading zeros, for
                 // example Numero "00042" gives "<cpfcnpj>.42", the same form
                 // ConverteConsultarNfseRpsResposta rebuilds from the queried number.
-                string razaosocialprestador = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
-                file = new StreamWriter(CaminhoLote(razaosocialprestador));
+                string NomeRps = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
+                file = new StreamWriter(CaminhoLote(NomeRps));
                 file.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                 file.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                 file.Close();
@@ -606,8 +606,8 @@ namespace plugins
 		{
 			string dest = "";
 			XmlDocument origDoc = new XmlDocument();
-			XmlNodeList origts = null;
-			XmlNodeList origtd = null;
+			XmlNodeList dataRecebimento = null;
+			XmlNodeList mensagemRetorno = null;
             XmlNodeList codigoerro = null;
             XmlNodeList mensagemerro = null;
             XmlNodeList correcao = null;
@@ -618,8 +618,8 @@ namespace plugins
 			{
                 origDoc.XmlResolver = null;
 				origDoc.LoadXml(dest);
-                origts = origDoc.GetElementsByTagName("DataRecebimento", "*");
-                origtd = origDoc.GetElementsByTagName("MensagemRetorno", "*");
+                dataRecebimento = origDoc.GetElementsByTagName("DataRecebimento", "*");
+                mensagemRetorno = origDoc.GetElementsByTagName("MensagemRetorno", "*");
                 codigoerro = origDoc.GetElementsByTagName("CodigoErro", "*");
                 mensagemerro = origDoc.GetElementsByTagName("MensagemErro", "*");
                 correcao = origDoc.GetElementsByTagName("Correcao", "*");
@@ -634,27 +634,26 @@ namespace plugins
                     } 
                     dest += "</MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
-                else if (origtd != null && origtd.Count > 0)
+                else if (mensagemRetorno != null && mensagemRetorno.Count > 0)
                 {
                     //Regras implementadas em 23/02/15 para tratar envio de erro de mensagem de retorno.
-                    origtd = origDoc.GetElementsByTagName("MensagemRetorno", "*");
-                    string dtmensagemretorno = "";
-                    foreach (XmlNode tdds in origtd)
+                    string retMensagem = "";
+                    foreach (XmlNode mensagem in mensagemRetorno)
                     {
                         // The children are read by position, as code, message, then the optional
                         // correction. Each MensagemRetorno needs at least two child elements, or the
                         // catch returns E99. Whitespace-only nodes are not kept by LoadXml by default,
                         // so an indented reply keeps these positions.
-                        dtmensagemretorno = dtmensagemretorno + "<MensagemRetorno><Codigo>" + tdds.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + tdds.ChildNodes.Item(1).InnerText + "</Mensagem>";
+                        retMensagem = retMensagem + "<MensagemRetorno><Codigo>" + mensagem.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + mensagem.ChildNodes.Item(1).InnerText + "</Mensagem>";
 
-                        if (tdds.ChildNodes.Item(2) != null && tdds.ChildNodes.Item(2).InnerText != "")
+                        if (mensagem.ChildNodes.Item(2) != null && mensagem.ChildNodes.Item(2).InnerText != "")
                         {
-                            dtmensagemretorno = dtmensagemretorno + "<Correcao>" + tdds.ChildNodes.Item(2).InnerText + "</Correcao>";
+                            retMensagem = retMensagem + "<Correcao>" + mensagem.ChildNodes.Item(2).InnerText + "</Correcao>";
                         }
-                        dtmensagemretorno = dtmensagemretorno + "</MensagemRetorno>";
+                        retMensagem = retMensagem + "</MensagemRetorno>";
                     }
 
-                    dest = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + dtmensagemretorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                    dest = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retMensagem + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
                 else
                 {
@@ -664,7 +663,7 @@ namespace plugins
                     string protocolo = origDoc.GetElementsByTagName("Protocolo", "*")[0].InnerText;
                     dest = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                         "<NumeroLote>" + numlote + "</NumeroLote>" +
-                        "<DataRecebimento>" + origts[0].InnerText + "</DataRecebimento>" +
+                        "<DataRecebimento>" + dataRecebimento[0].InnerText + "</DataRecebimento>" +
                         "<Protocolo>" + protocolo + "</Protocolo></EnviarLoteRpsResposta>";
                 }
                                                    
@@ -1354,18 +1353,18 @@ namespace plugins
         /// </summary>
         private string Transmite(string url, X509Certificate2 certificado, string operacao, string soap)
 		{
-			System.Net.HttpWebRequest h = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-			h.ServerCertificateValidationCallback = ValidaCertificado;
+			System.Net.HttpWebRequest requisicao = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+			requisicao.ServerCertificateValidationCallback = ValidaCertificado;
             // The client certificate is attached only for https URLs, and only when one is given;
             // the scheme test ignores case. A plain http URL sends no certificate.
             if (url.ToLower().StartsWith("https") && certificado != null)
             {
-                h.ClientCertificates.Add(certificado);
+                requisicao.ClientCertificates.Add(certificado);
             }
 
-			h.Method = "POST";
-            h.ContentType = "text/xml;charset=UTF-8";
-            h.Headers.Add("SOAPAction", "http://nfse.abrasf.org.br/" + operacao);
+			requisicao.Method = "POST";
+            requisicao.ContentType = "text/xml;charset=UTF-8";
+            requisicao.Headers.Add("SOAPAction", "http://nfse.abrasf.org.br/" + operacao);
 											
 			UTF8Encoding utf8Encoding = new UTF8Encoding();
 			
@@ -1374,18 +1373,18 @@ namespace plugins
 			byte[] bytes = utf8Encoding.GetBytes(soap);
 
 			// Set the content length of the string being posted.
-			h.ContentLength = bytes.Length;
+			requisicao.ContentLength = bytes.Length;
 			
-			System.IO.Stream requestStream = h.GetRequestStream();
+			System.IO.Stream requestStream = requisicao.GetRequestStream();
 			requestStream.Write(bytes, 0, bytes.Length);
 			requestStream.Close();
 			// GetResponse throws WebException for an error HTTP status, such as a SOAP fault sent
 			// with status 500. That reply never reaches the string handling, and the exception
 			// propagates out of the calling Beltaro method.
-			System.Net.WebResponse WebResponse = h.GetResponse();
+			System.Net.WebResponse resposta = requisicao.GetResponse();
 			// The body is read as UTF-8 unless it starts with a byte order mark. This happens even
 			// when the reply declares ISO-8859-1.
-			System.IO.StreamReader sr = new System.IO.StreamReader(WebResponse.GetResponseStream());
+			System.IO.StreamReader sr = new System.IO.StreamReader(resposta.GetResponseStream());
             string retorno = sr.ReadToEnd();
 			sr.Close();
 			return retorno;
