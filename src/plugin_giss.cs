@@ -64,7 +64,7 @@ namespace plugins
             System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
             ref string resposta)
         {
-            nfsecomum.Log.WriteLine("plugin_giss BeltaroEnviarLoteRps v2 30/09/2019");
+            nfsecomum.Log.WriteLine("plugin_giss BeltaroEnviarLoteRps " + VERSAO);
 
             // The country table must be loaded before conversion, because
             // ConverteEnviarLoteRpsEnvio looks codes up in it. A missing CodPaisesBacenIBGE.txt in
@@ -217,7 +217,7 @@ namespace plugins
             int intervalo,
 			ref string resposta)
 		{
-			nfsecomum.Log.WriteLine("plugin_giss BeltaroEnviarLoteRpsSincrono v2 30/09/2019");
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroEnviarLoteRpsSincrono " + VERSAO);
 
             BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
             XmlDocument respostaEnvio = new XmlDocument();
@@ -253,7 +253,7 @@ namespace plugins
 		    System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
 		    ref string resposta)
 		{
-			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarLoteRps v2 30/09/2019");
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarLoteRps " + VERSAO);
 			
 			
             // Queries are not signed. The certificate is used only for the client side of TLS in
@@ -319,7 +319,7 @@ namespace plugins
 			System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
 			ref string resposta)
 		{
-			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarNfseRps v2 30/09/2019");
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarNfseRps " + VERSAO);
 			
             ConsultarNfseRpsEnvio consultarNfseRps_envio_giss = ConverteConsultarNfseRpsEnvio(envio);
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
@@ -379,7 +379,7 @@ namespace plugins
 			System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
 			ref string resposta)
 		{
-			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarNfse v2 30/09/2019");
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroConsultarNfse " + VERSAO);
 
             // No request is sent. resposta is whatever OperacaoNaoImplementada returns for that
             // name.
@@ -391,7 +391,7 @@ namespace plugins
 			System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
 			ref string resposta)
 		{
-			nfsecomum.Log.WriteLine("plugin_giss BeltaroCancelarNfse v2 30/09/2019");
+			nfsecomum.Log.WriteLine("plugin_giss BeltaroCancelarNfse " + VERSAO);
 			
             CancelarNfseEnvio cancelaNfse_envio_giss = ConverteCancelarNfseEnvio(envio);
             System.IO.Stream stream = new System.IO.MemoryStream(512000);
